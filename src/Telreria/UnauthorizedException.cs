@@ -1,0 +1,23 @@
+using System;
+
+namespace Telreria
+{
+    public class UnauthorizedException : Exception
+    {
+
+        public UnauthorizedException()
+        {
+        }
+
+        public UnauthorizedException(string message)
+          : base(message)
+        {
+        }
+
+        public UnauthorizedException(string message, Exception inner)
+          : base(message, inner)
+        {
+        }
+
+    }
+}
