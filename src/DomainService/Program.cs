@@ -6,7 +6,7 @@ using System.ServiceProcess;
 using System.Diagnostics;
 
 using Telreria;
-using Telreria.RESTData;
+using static Telreria.RESTData;
 
 using Microsoft.Win32;
 using System.Security.Principal;

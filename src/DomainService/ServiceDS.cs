@@ -10,7 +10,7 @@ using System.IO;
 using System.Threading;
 using System.Net.Http;
 using Telreria;
-using Telreria.RESTData;
+using static Telreria.RESTData;
 using Telreria.Shared.REST;
 using Microsoft.Win32.TaskScheduler;
 
@@ -102,7 +102,7 @@ namespace DomainService
             bool process_times_out = false;
             try
             {
-                string process_path = Process.GetCurrentProcess().MainModule.FileName;
+                string process_path = System.Reflection.Assembly.GetExecutingAssembly().Location;
                 ProcessStartInfo psi = new ProcessStartInfo(process_path, args);
                 psi.WorkingDirectory = Path.GetDirectoryName(process_path);
                 psi.ErrorDialog = false;

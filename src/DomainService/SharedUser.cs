@@ -16,6 +16,7 @@ using System.DirectoryServices.AccountManagement;
 
 using Telreria;
 using Telreria.Shared.REST;
+using static Telreria.RESTData;
 using Microsoft.Win32;
 
 namespace DomainService
@@ -287,7 +288,7 @@ namespace DomainService
 
                         // The cache holds one value name per tech that last received the password,
                         // under the techs subkey.
-                        var cachedtechs = LocalDataStore.GetStringValueNames(keysubpath: "techs");
+                        var cachedtechs = LocalDataStore.GetStringValueNames(category: "techs");
                         // Any change in the number of techs forces a new password.
                         if (cachedtechs.Count != Techs.Count)
                         {
@@ -464,7 +465,7 @@ namespace DomainService
                             
                             foreach(var obsoleteName in cachedtechs)
                             {
-                                LocalDataStore.RemoveStringValue(keysubpath:"techs", obsoleteName);
+                                LocalDataStore.RemoveStringValue(category:"techs", obsoleteName);
                             }
 
                             // The result is fixed here; the flag and unlock steps that follow

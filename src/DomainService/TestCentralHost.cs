@@ -6,7 +6,7 @@
  * method and prints it alongside the other fields.
  */
 using Telreria;
-using Telreria.RESTData;
+using static Telreria.RESTData;
 
 namespace DomainService
 {

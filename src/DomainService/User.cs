@@ -11,12 +11,12 @@ using System.Management;
 using System.IO;
 using System.Web;
 using Telreria;
-using Telreria.RESTData;
+using static Telreria.RESTData;
 #if NETFRAMEWORK
 using Microsoft.Win32.TaskScheduler;
 using System.Security;
 using System.Runtime.InteropServices;
-using Telreria.Consts;
+using static Telreria.Consts;
 #endif
 namespace DomainService
 {
@@ -141,7 +141,7 @@ namespace DomainService
             {
                 AD_UserName = AD_ShortUserName;
             }
-            if(AD_DomainAccount)
+            else if(AD_DomainAccount)
                 AD_UserName = ActiveDirectoryUtility.SanitizeForActiveDirectoryName(BuildString("UserName", out AD_UserName_BuiltWithNull)) + "@" + AD_Domain;
             else
                 AD_UserName = ActiveDirectoryUtility.SanitizeForActiveDirectoryName(BuildString("UserName", out AD_UserName_BuiltWithNull));
@@ -606,7 +606,7 @@ namespace DomainService
                                     {
                                         var msg = $"Error Renaming DirectoryEntry: {err.Message}";
                                         Log(msg, BasicLogger.LogLevels.Error);
-                                        centralHost.domain.PostStatus(msg, error: true);
+                                        centralHost.domain.PostStatus(msg, isError: true);
                                     }
                                 }
                             }

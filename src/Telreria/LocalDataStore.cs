@@ -16,7 +16,7 @@ namespace Telreria
         }
         public static void SetBaseCategory(string name)
         {
-            RegistryLocation = TopRegistryLocation + name;
+            RegistryLocation = (TopRegistryLocation + name).TrimEnd('\\');
         }
         public static string GetBaseCategory()
         {
@@ -55,7 +55,7 @@ namespace Telreria
         public static List<string> GetStringValueNames(string category)
         {
             List<string> result = new List<string>();
-            var registry = Registry.LocalMachine.OpenSubKey(RegistryLocation.Replace("HKEY_LOCAL_MACHINE\\", "") + "\\" + category);
+            var registry = Registry.LocalMachine.OpenSubKey(RegistryLocation.Replace("HKEY_LOCAL_MACHINE\\", "") + (category != "" ? "\\" + category : ""));
             if (registry != null)
                 result.AddRange(registry.GetValueNames());
             return result;
@@ -117,7 +117,7 @@ namespace Telreria
         {
             try
             {
-                Microsoft.Win32.RegistryKey parent = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(RegistryLocation.Replace("HKEY_LOCAL_MACHINE\\", "") + "\\" + category, true);
+                Microsoft.Win32.RegistryKey parent = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(RegistryLocation.Replace("HKEY_LOCAL_MACHINE\\", "") + (category != "" ? "\\" + category : ""), true);
                 parent.DeleteValue(name);
             }
             catch(Exception)

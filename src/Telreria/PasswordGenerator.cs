@@ -21,7 +21,7 @@ namespace Telreria
         private const string UpperCases = "ABCDEFGHJKLMNOPQRSTUVWXYZ";
         private const string Numbers = "1234567890";
         private const string Symbols = "!@#$%&*()~|-_.,?<>";
-        int Length = DefaultLength;
+        public int Length = DefaultLength;
         int WordCount = DefaultWordCount;
         bool UseLowerCase = true;
         bool UseUpperCase = true;

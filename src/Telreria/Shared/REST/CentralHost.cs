@@ -21,7 +21,7 @@ namespace Telreria.Shared.REST
 
         public CentralHost(string clientGuid) : base("")
         {
-            string HostPart = GetHostAddress(clientGuid ?? "");
+            string HostPart = GetHostAddress(clientGuid ?? "", "");
             Setup(HostPart, 10);
             nvc.Add("ClientGuid", clientGuid);
             nvc.Add("DomainGuid", "");

@@ -1,0 +1,57 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+
+namespace DomainService.Tests
+{
+    /// <summary>
+    /// Runs the built DomainService.exe under Mono as a user would, with its own registry and
+    /// stand-in state in a temporary folder.
+    /// </summary>
+    public class ProgramRunner : IDisposable
+    {
+        public static readonly string ExePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DomainService.exe");
+        public readonly string Folder = Path.Combine(Path.GetTempPath(), "ds-test-" + Guid.NewGuid().ToString("N"));
+        public readonly Dictionary<string, string> Environment = new Dictionary<string, string>();
+
+        public ProgramRunner()
+        {
+            Directory.CreateDirectory(Folder);
+            Environment["MONO_REGISTRY_PATH"] = Path.Combine(Folder, "registry");
+        }
+
+        public string RunWithInput(string input, params string[] args)
+        {
+            var psi = new ProcessStartInfo(ExePath, string.Join(" ", Array.ConvertAll(args, a => "\"" + a + "\"")))
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+                RedirectStandardInput = true,
+            };
+            foreach (var pair in Environment)
+                psi.EnvironmentVariables[pair.Key] = pair.Value;
+            using (var process = Process.Start(psi))
+            {
+                var error = process.StandardError.ReadToEndAsync();
+                if (input != null)
+                    process.StandardInput.Write(input);
+                process.StandardInput.Close();
+                string output = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                return output + error.Result;
+            }
+        }
+
+        public string Run(params string[] args)
+        {
+            return RunWithInput(null, args);
+        }
+
+        public void Dispose()
+        {
+            try { Directory.Delete(Folder, true); } catch (IOException) { }
+        }
+    }
+}
