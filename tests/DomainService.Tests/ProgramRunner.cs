@@ -15,10 +15,17 @@ namespace DomainService.Tests
         public readonly string Folder = Path.Combine(Path.GetTempPath(), "ds-test-" + Guid.NewGuid().ToString("N"));
         public readonly Dictionary<string, string> Environment = new Dictionary<string, string>();
 
+        public string AccountStore
+        {
+            get { return Path.Combine(Folder, "accounts.txt"); }
+        }
+
         public ProgramRunner()
         {
             Directory.CreateDirectory(Folder);
             Environment["MONO_REGISTRY_PATH"] = Path.Combine(Folder, "registry");
+            Environment["DS_ACCOUNT_STORE"] = AccountStore;
+            Environment["DS_WINAPI_STATE"] = Path.Combine(Folder, "winapi");
         }
 
         public string RunWithInput(string input, params string[] args)
@@ -47,6 +54,23 @@ namespace DomainService.Tests
         public string Run(params string[] args)
         {
             return RunWithInput(null, args);
+        }
+
+        /// <summary>
+        /// The attributes of an account in the directory stand-in's store, null when absent.
+        /// </summary>
+        public Dictionary<string, string> Account(string samName)
+        {
+            foreach (string line in File.Exists(AccountStore) ? File.ReadAllLines(AccountStore) : new string[0])
+            {
+                var fields = new Dictionary<string, string>();
+                foreach (string field in line.Split('\t'))
+                    if (field.Contains("="))
+                        fields[field.Substring(0, field.IndexOf('=')).Replace(":int", "")] = field.Substring(field.IndexOf('=') + 1);
+                if (line.StartsWith("user\t") && string.Equals(fields["sAMAccountName"], samName, StringComparison.OrdinalIgnoreCase))
+                    return fields;
+            }
+            return null;
         }
 
         public void Dispose()

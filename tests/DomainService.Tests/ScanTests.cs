@@ -1,0 +1,172 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Text.Json.Nodes;
+using Telreria;
+using Xunit;
+
+namespace DomainService.Tests
+{
+    /// <summary>
+    /// One scan of the default instance (technician accounts) against the central host, directory
+    /// and Windows API stand-ins.
+    /// </summary>
+    public class ScanTests : IDisposable
+    {
+        private const string ClientGuid = "3f2504e0-4f89-11d3-9a0c-0305e82c3301";
+        private readonly ProgramRunner program = new ProgramRunner();
+        private readonly Dictionary<int, string> privateKeys = new Dictionary<int, string>();
+        private readonly JsonArray techs = new JsonArray();
+        private readonly JsonObject client = new JsonObject();
+        private readonly JsonObject data = new JsonObject();
+        private CentralHostRunner host;
+
+        public ScanTests()
+        {
+            File.WriteAllText(program.AccountStore, "group\tscope=machine\tsAMAccountName=Administrators\n");
+            AddTech(1, "jdoe", "John", "Doe", "Administrators");
+            AddTech(2, "asmith", "Anna", "Smith");
+            AddTech(3, "bwong", "Bo", "Wong");
+            client["Techs"] = techs;
+            data["Clients"] = new JsonObject { [ClientGuid] = client };
+        }
+
+        private void AddTech(int id, string name, string first, string last, params string[] groups)
+        {
+            var rsa = new RSA();
+            rsa.CreateKey(1024);
+            privateKeys[id] = rsa.PrivateKey;
+            var adGroups = new JsonArray();
+            foreach (string group in groups)
+                adGroups.Add(group);
+            techs.Add(new JsonObject
+            {
+                ["TechId"] = id, ["Name"] = name, ["FirstName"] = first, ["LastName"] = last, ["UserNameAddon"] = "msp",
+                ["Status"] = "active", ["PublicKey"] = rsa.PublicKey, ["ADGroups"] = adGroups
+            });
+        }
+
+        private JsonObject Tech(int id)
+        {
+            return (JsonObject)techs[id - 1];
+        }
+
+        private string Scan(params string[] options)
+        {
+            if (host == null)
+            {
+                host = new CentralHostRunner(program.Folder, data);
+                program.Run("clientguid", ClientGuid, "host", host.Address);
+            }
+            else
+            {
+                host.WriteData(data);
+            }
+            if (options.Length > 0)
+                program.Run(options);
+            return program.Run("scan");
+        }
+
+        private JsonNode AccountInfo(int techId)
+        {
+            foreach (var domain in host.State()["Domains"].AsObject())
+                return domain.Value["AccountInfos"][techId.ToString()];
+            return null;
+        }
+
+        private string PasswordAtHost(int techId)
+        {
+            return new RSA() { PrivateKey = privateKeys[techId] }.DecryptS((string)AccountInfo(techId)["EncryptedPassword"]);
+        }
+
+        public void Dispose()
+        {
+            host?.Dispose();
+            program.Dispose();
+        }
+
+        [Fact]
+        public void ScanCreatesAccountsAndSendsEachPasswordEncryptedForItsTechnician()
+        {
+            Scan("passwordlength", "24");
+
+            foreach (var (id, sam) in new[] { (1, "jdoe.msp"), (2, "asmith.msp"), (3, "bwong.msp") })
+            {
+                var account = program.Account(sam);
+                Assert.Equal("true", account["enabled"]);
+                Assert.Equal(WordList.Hash(PasswordAtHost(id)), account["passwordSha256"]);
+                Assert.Equal("enable", (string)AccountInfo(id)["Status"]);
+            }
+            Assert.Equal(24, PasswordAtHost(1).Length);
+            Assert.Contains("member=jdoe.msp", File.ReadAllText(program.AccountStore));
+            string show = program.Run("show");
+            Assert.Contains("(DomainGuid, ", show);
+            Assert.Contains("DomainPrivateKey is set", show);
+        }
+
+        [Fact]
+        public void AccountsOfTechniciansRemovedOrDisabledAreDisabled()
+        {
+            Scan();
+            string removedHash = program.Account("bwong.msp")["passwordSha256"];
+            techs.RemoveAt(2);
+            Tech(2)["Status"] = "disable";
+
+            Scan("force");
+
+            Assert.Equal("true", program.Account("jdoe.msp")["enabled"]);
+            Assert.Equal("false", program.Account("asmith.msp")["enabled"]);
+            Assert.Equal("disable", (string)AccountInfo(2)["Status"]);
+            Assert.Equal("false", program.Account("bwong.msp")["enabled"]);
+            Assert.NotEqual(removedHash, program.Account("bwong.msp")["passwordSha256"]);
+        }
+
+        [Fact]
+        public void TechniciansWhoseNamesClashAreRefused()
+        {
+            Tech(3)["FirstName"] = "John";
+
+            Scan("username", "{first}.{company}");
+
+            Assert.Null(program.Account("John.msp"));
+            Assert.NotNull(program.Account("Anna.msp"));
+            Assert.Contains("non-unique", host.State().ToJsonString());
+        }
+
+        [Fact]
+        public void JustInTimeEnablesOnlyTechniciansWithAnActiveRequest()
+        {
+            client["JITRequests"] = new JsonArray
+            {
+                new JsonObject { ["Username"] = "jdoe", ["EnableCentralHostDateTime"] = DateTime.Now.AddHours(-1).ToString("s"), ["DisableCentralHostDateTime"] = DateTime.Now.AddHours(1).ToString("s") },
+                new JsonObject { ["Username"] = "asmith", ["EnableCentralHostDateTime"] = DateTime.Now.AddHours(-2).ToString("s"), ["DisableCentralHostDateTime"] = DateTime.Now.AddHours(-1).ToString("s") }
+            };
+
+            Scan("jit");
+
+            Assert.Equal("true", program.Account("jdoe.msp")["enabled"]);
+            Assert.Equal("jit.enable", (string)AccountInfo(1)["Status"]);
+            Assert.Null(program.Account("asmith.msp"));
+            Assert.Equal("jit.disable", (string)AccountInfo(2)["Status"]);
+            Assert.Equal("", (string)AccountInfo(2)["EncryptedPassword"]);
+        }
+
+        [Fact]
+        public void PasswordsRotateOnlyInTheHourToRun()
+        {
+            int hour = DateTime.Now.Hour;
+            Scan("usewordlistpassword");
+            string first = PasswordAtHost(1);
+
+            Scan("runinwindow", "hourtorun", ((hour + 1) % 24).ToString(), "resetlastchecked");
+            string outside = PasswordAtHost(1);
+            Scan("hourtorun", hour.ToString(), "resetlastchecked");
+
+            Assert.Contains("-", first);
+            Assert.True(first.Length >= 16);
+            Assert.Equal(first, outside);
+            Assert.NotEqual(first, PasswordAtHost(1));
+            Assert.Equal(WordList.Hash(PasswordAtHost(1)), program.Account("jdoe.msp")["passwordSha256"]);
+        }
+    }
+}
