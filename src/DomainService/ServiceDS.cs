@@ -366,7 +366,7 @@ namespace DomainService
                     {
                         if (UserName == null || UserName.Trim() == "")
                             if (string.IsNullOrEmpty(LocalDataStore.GetStringValue("UserName")))
-                                LocalDataStore.SetStringValue("UserName", category.Trim() + @".{user}.{company}");
+                                LocalDataStore.SetStringValue("UserName", category.Substring(category.IndexOf(@"\") + 1).Trim() + @".{user}.{company}");
                         var name = category.Substring(category.IndexOf(@"\"));
                         domain += name;
                     }

@@ -34,5 +34,19 @@ namespace DomainService.Tests
                 Assert.DoesNotContain("(" + name + ",", program.Run("show"));
             }
         }
+
+        [Fact]
+        public void DoNotRunStopsTheScanAtOnce()
+        {
+            using (var program = new ProgramRunner())
+            {
+                program.Run("clientguid", "3f2504e0-4f89-11d3-9a0c-0305e82c3301", "donotrun");
+
+                string scan = program.Run("scan");
+
+                Assert.Contains("Not running", scan);
+                Assert.DoesNotContain("using host", scan);
+            }
+        }
     }
 }

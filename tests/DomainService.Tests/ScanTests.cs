@@ -168,5 +168,20 @@ namespace DomainService.Tests
             Assert.NotEqual(first, PasswordAtHost(1));
             Assert.Equal(WordList.Hash(PasswordAtHost(1)), program.Account("jdoe.msp")["passwordSha256"]);
         }
+
+        [Fact]
+        public void InstanceScanRegistersItsOwnDomainWithInstanceUserNames()
+        {
+            host = new CentralHostRunner(program.Folder, data);
+            program.Run("clientguid", ClientGuid, "instance", "X", "host", host.Address);
+
+            program.Run("instance", "X", "scan");
+
+            Assert.Equal("true", program.Account("X.jdoe.msp")["enabled"]);
+            Assert.Equal(WordList.Hash(PasswordAtHost(1)), program.Account("X.jdoe.msp")["passwordSha256"]);
+            Assert.Null(program.Account("jdoe.msp"));
+            foreach (var domain in host.State()["Domains"].AsObject())
+                Assert.EndsWith("\\X", (string)domain.Value["Info"]["Name"]);
+        }
     }
 }
