@@ -28,9 +28,9 @@ namespace DomainService.Tests
             Environment["DS_WINAPI_STATE"] = Path.Combine(Folder, "winapi");
         }
 
-        public string RunWithInput(string input, params string[] args)
+        public Process Start(string fileName, string arguments)
         {
-            var psi = new ProcessStartInfo(ExePath, string.Join(" ", Array.ConvertAll(args, a => "\"" + a + "\"")))
+            var psi = new ProcessStartInfo(fileName, arguments)
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
@@ -39,7 +39,12 @@ namespace DomainService.Tests
             };
             foreach (var pair in Environment)
                 psi.EnvironmentVariables[pair.Key] = pair.Value;
-            using (var process = Process.Start(psi))
+            return Process.Start(psi);
+        }
+
+        public string RunWithInput(string input, params string[] args)
+        {
+            using (var process = Start(ExePath, string.Join(" ", Array.ConvertAll(args, a => "\"" + a + "\""))))
             {
                 var error = process.StandardError.ReadToEndAsync();
                 if (input != null)

@@ -11,80 +11,8 @@ namespace DomainService.Tests
     /// One scan of the default instance (technician accounts) against the central host, directory
     /// and Windows API stand-ins.
     /// </summary>
-    public class ScanTests : IDisposable
+    public class ScanTests : CentralHostTestBase
     {
-        private const string ClientGuid = "3f2504e0-4f89-11d3-9a0c-0305e82c3301";
-        private readonly ProgramRunner program = new ProgramRunner();
-        private readonly Dictionary<int, string> privateKeys = new Dictionary<int, string>();
-        private readonly JsonArray techs = new JsonArray();
-        private readonly JsonObject client = new JsonObject();
-        private readonly JsonObject data = new JsonObject();
-        private CentralHostRunner host;
-
-        public ScanTests()
-        {
-            File.WriteAllText(program.AccountStore, "group\tscope=machine\tsAMAccountName=Administrators\n");
-            AddTech(1, "jdoe", "John", "Doe", "Administrators");
-            AddTech(2, "asmith", "Anna", "Smith");
-            AddTech(3, "bwong", "Bo", "Wong");
-            client["Techs"] = techs;
-            data["Clients"] = new JsonObject { [ClientGuid] = client };
-        }
-
-        private void AddTech(int id, string name, string first, string last, params string[] groups)
-        {
-            var rsa = new RSA();
-            rsa.CreateKey(1024);
-            privateKeys[id] = rsa.PrivateKey;
-            var adGroups = new JsonArray();
-            foreach (string group in groups)
-                adGroups.Add(group);
-            techs.Add(new JsonObject
-            {
-                ["TechId"] = id, ["Name"] = name, ["FirstName"] = first, ["LastName"] = last, ["UserNameAddon"] = "msp",
-                ["Status"] = "active", ["PublicKey"] = rsa.PublicKey, ["ADGroups"] = adGroups
-            });
-        }
-
-        private JsonObject Tech(int id)
-        {
-            return (JsonObject)techs[id - 1];
-        }
-
-        private string Scan(params string[] options)
-        {
-            if (host == null)
-            {
-                host = new CentralHostRunner(program.Folder, data);
-                program.Run("clientguid", ClientGuid, "host", host.Address);
-            }
-            else
-            {
-                host.WriteData(data);
-            }
-            if (options.Length > 0)
-                program.Run(options);
-            return program.Run("scan");
-        }
-
-        private JsonNode AccountInfo(int techId)
-        {
-            foreach (var domain in host.State()["Domains"].AsObject())
-                return domain.Value["AccountInfos"][techId.ToString()];
-            return null;
-        }
-
-        private string PasswordAtHost(int techId)
-        {
-            return new RSA() { PrivateKey = privateKeys[techId] }.DecryptS((string)AccountInfo(techId)["EncryptedPassword"]);
-        }
-
-        public void Dispose()
-        {
-            host?.Dispose();
-            program.Dispose();
-        }
-
         [Fact]
         public void ScanCreatesAccountsAndSendsEachPasswordEncryptedForItsTechnician()
         {
@@ -172,10 +100,9 @@ namespace DomainService.Tests
         [Fact]
         public void InstanceScanRegistersItsOwnDomainWithInstanceUserNames()
         {
-            host = new CentralHostRunner(program.Folder, data);
-            program.Run("clientguid", ClientGuid, "instance", "X", "host", host.Address);
+            Where = new[] { "instance", "X" };
 
-            program.Run("instance", "X", "scan");
+            Scan();
 
             Assert.Equal("true", program.Account("X.jdoe.msp")["enabled"]);
             Assert.Equal(WordList.Hash(PasswordAtHost(1)), program.Account("X.jdoe.msp")["passwordSha256"]);
