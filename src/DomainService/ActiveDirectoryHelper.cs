@@ -70,29 +70,18 @@ namespace DomainService
 
         public void AddToGroup(string groupName, UserPrincipal user, PrincipalContext pc)
         {
-            try
-            {
-                using (var group = GroupPrincipal.FindByIdentity(pc, groupName))
-                {
-                    if (group == null)
-                    {
-                        Log("Group not found: " + groupName, BasicLogger.LogLevels.Error);
-                    }
-                    else if (!group.Members.Contains(user))
-                    {
-                        Log("Adding " + user.SamAccountName + " to group " + groupName, BasicLogger.LogLevels.Trace);
-                        group.Members.Add(user);
-                        group.Save();
-                    }
-                }
-            }
-            catch (Exception e)
-            {
-                Log(string.Format("Error adding to group {0}: {1}", groupName, e.Message), BasicLogger.LogLevels.Error);
-            }
+            SetMembership(groupName, user, pc, true);
         }
 
         public void RemoveFromGroup(string groupName, UserPrincipal user, PrincipalContext pc)
+        {
+            SetMembership(groupName, user, pc, false);
+        }
+
+        /// <summary>
+        /// Adds or removes the membership where needed; a missing group or a failure is logged.
+        /// </summary>
+        private void SetMembership(string groupName, UserPrincipal user, PrincipalContext pc, bool member)
         {
             try
             {
@@ -102,17 +91,20 @@ namespace DomainService
                     {
                         Log("Group not found: " + groupName, BasicLogger.LogLevels.Error);
                     }
-                    else if (group.Members.Contains(user))
+                    else if (group.Members.Contains(user) != member)
                     {
-                        Log("Removing " + user.SamAccountName + " from group " + groupName, BasicLogger.LogLevels.Trace);
-                        group.Members.Remove(user);
+                        Log((member ? "Adding " : "Removing ") + user.SamAccountName + (member ? " to group " : " from group ") + groupName, BasicLogger.LogLevels.Trace);
+                        if (member)
+                            group.Members.Add(user);
+                        else
+                            group.Members.Remove(user);
                         group.Save();
                     }
                 }
             }
             catch (Exception e)
             {
-                Log(string.Format("Error removing from group {0}: {1}", groupName, e.Message), BasicLogger.LogLevels.Error);
+                Log(string.Format("Error changing the members of group {0}: {1}", groupName, e.Message), BasicLogger.LogLevels.Error);
             }
         }
 

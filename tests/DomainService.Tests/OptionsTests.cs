@@ -48,5 +48,16 @@ namespace DomainService.Tests
                 Assert.DoesNotContain("using host", scan);
             }
         }
+
+        [Fact]
+        public void VersionAndHelp()
+        {
+            using (var program = new ProgramRunner())
+            {
+                Assert.Equal(Telreria.Consts.Version, program.Run("version").Trim());
+                Assert.Equal(Telreria.Consts.Version, program.Run("build_version").Trim());
+                Assert.Contains(ProgramRunner.ExePath, program.Run("help"));
+            }
+        }
     }
 }

@@ -33,16 +33,18 @@ namespace DomainService.Tests
         }
 
         [Fact]
-        public void AccountsOfTechniciansRemovedOrDisabledAreDisabled()
+        public void AccountsOfTechniciansRemovedOrDisabledAreDisabledAndGroupsFollowTheHost()
         {
             Scan();
             string removedHash = program.Account("bwong.msp")["passwordSha256"];
             techs.RemoveAt(2);
             Tech(2)["Status"] = "disable";
+            Tech(1)["ADGroups"] = new JsonArray();
 
             Scan("force");
 
             Assert.Equal("true", program.Account("jdoe.msp")["enabled"]);
+            Assert.DoesNotContain("member=jdoe.msp", File.ReadAllText(program.AccountStore));
             Assert.Equal("false", program.Account("asmith.msp")["enabled"]);
             Assert.Equal("disable", (string)AccountInfo(2)["Status"]);
             Assert.Equal("false", program.Account("bwong.msp")["enabled"]);
