@@ -107,6 +107,8 @@ namespace DomainService
 			Telreria.LocalDataStore.SetStringValue("AccountDescription", this.TextBoxAccountDescription.Text);
 			Telreria.LocalDataStore.SetStringValue("HourToRun", this.TextBoxHourToRun.Text);
 			Telreria.LocalDataStore.SetStringValue("PasswordLength", this.TextBoxPasswordLength.Text);
+			Telreria.LocalDataStore.SetStringValue("DomainGuid", this.TextBoxDomainGuid.Text);
+			Telreria.LocalDataStore.SetStringValue("CentralHostAddress", this.TextBoxHost.Text);
 			// IsChecked is a nullable bool, and Value assumes the box is not indeterminate. These
 			// two-state checkboxes do not reach that state from user clicks.
 			if (this.CheckBoxForceShortNames.IsChecked.Value)

@@ -70,11 +70,11 @@ namespace DomainService
                     {
                         command_line_is_being_logged = false;
                     }
-                    if (args.Contains("setdomainprivatekey"))
+                    if (args.Any(arg => arg.ToLower().Trim() == "setdomainprivatekey"))
                     {
                         command_line_is_being_logged = false;
                     }
-                    if (args.Contains("set_service_password"))
+                    if (args.Any(arg => arg.ToLower().Trim() == "set_service_password"))
                     {
                         command_line_is_being_logged = false;
                     }
@@ -611,6 +611,10 @@ namespace DomainService
                                         throw new System.Exception(args[i - 1] + " outside acceptable range (0-23) on commandline");
                                     }
                                 }
+                                else
+                                {
+                                    throw new System.Exception("Bad {hourtorun} (" + hour + ") after " + args[i - 1] + " on commandline");
+                                }
                             }
                             LocalDataStore.SetStringValue("HourToRun", hourtorun);
                             has_param_been_processed = true;
@@ -977,12 +981,20 @@ namespace DomainService
                 catch (System.Exception ex)
                 {
                     Log("Error:" + ex.Message, BasicLogger.LogLevels.Fatal);
+                    // a command line with an error does not stop, uninstall, install or start the service
+                    do_stop = false;
+                    do_uninstall = false;
+                    do_install = false;
+                    do_start = false;
                 }
                 try
                 {
-                    if (do_stop)
+                    if (do_stop && !StopMe())
                     {
-                        StopMe();
+                        // the service is still running, so it is neither reinstalled nor started
+                        do_uninstall = false;
+                        do_install = false;
+                        do_start = false;
                     }
                     if (do_uninstall)
                     {
@@ -994,9 +1006,9 @@ namespace DomainService
                         LocalDataStore.RemoveDateTimeValue("LastUpdateRunTime");
                         LocalDataStore.RemoveDateTimeValue("LastCheckRunTime");
                     }
-                    if (do_install)
+                    if (do_install && !InstallMe())
                     {
-                        InstallMe();
+                        do_start = false;
                     }
                     if (do_start)
                     {
@@ -1036,12 +1048,19 @@ namespace DomainService
 
                 try
                 {
-                    ServiceBase.Run(
-                        new ServiceBase[]
-                        {
-                            new ServiceDS()
-                        }
-                    );
+                    if (is_no_arg_service || !is_user_interactive)
+                    {
+                        ServiceBase.Run(
+                            new ServiceBase[]
+                            {
+                                new ServiceDS()
+                            }
+                        );
+                    }
+                    else
+                    {
+                        Help();
+                    }
                 }
                 catch (System.Exception ex)
                 {
@@ -1067,8 +1086,9 @@ namespace DomainService
                 sh.CreateWatchDogScheduledTask();
 
             }
-            catch
+            catch (System.Exception ex)
             {
+                Log("Error installing service: " + ex.Message, BasicLogger.LogLevels.Fatal);
                 return false;
             }
             return true;
@@ -1121,9 +1141,13 @@ namespace DomainService
             {
                 Console.WriteLine("Unable to start service, probably because it is not installed.");
             }
+            finally
+            {
+                service.Dispose();
+            }
         }
 
-        public static void StopMe()
+        public static bool StopMe()
         {
             ServiceController service = new ServiceController("TelreriaDomainService");
             try
@@ -1136,10 +1160,20 @@ namespace DomainService
                 }
                 Console.WriteLine("Service status: " + service.Status.ToString());
             }
+            catch (System.ServiceProcess.TimeoutException)
+            {
+                Console.WriteLine("Service did not stop in time: " + service.ServiceName);
+                return false;
+            }
             catch
             {
                 Console.WriteLine("Unable to stop service, probably because it is not installed.");
             }
+            finally
+            {
+                service.Dispose();
+            }
+            return true;
         }
 
         public static void ClearAllLastRuns()

@@ -122,11 +122,19 @@ namespace DomainService
                 {
                     process_times_out = false;
                     Log("Error in RunnerThread: " + ex.ToString(), BasicLogger.LogLevels.Fatal);
-                    if (proc != null)
-                    {
-                        Log("Killing scan because of exception", BasicLogger.LogLevels.Fatal);
-                        proc.Kill();
-                    }
+                }
+                // also when the service stops while it waits, so no scan outlives it
+                if (proc != null)
+                {
+                    Log("Killing scan because of exception", BasicLogger.LogLevels.Fatal);
+                    proc.Kill();
+                }
+            }
+            finally
+            {
+                if (proc != null)
+                {
+                    proc.Dispose();
                 }
             }
             return process_times_out;

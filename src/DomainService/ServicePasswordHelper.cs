@@ -5,7 +5,7 @@
  * change-config rights, and calls ChangeServiceConfig with every field set to leave-unchanged
  * except the password. Finally it starts the service again. Start and Stop wrap ServiceController,
  * wait up to ten seconds for the target state and report progress on the console. No state is kept
- * between calls, because each call opens its own handles and controllers.
+ * between calls, because each call opens its own handles and controllers and closes them.
  */
 using System;
 using System.ServiceProcess;
@@ -55,6 +55,12 @@ namespace DomainService
         public static extern IntPtr OpenSCManager(string machineName, string databaseName, uint dwAccess);
 
         /// <summary>
+        /// Declared without SetLastError, so closing leaves the error of the call before it.
+        /// </summary>
+        [DllImport("advapi32")]
+        private static extern bool CloseServiceHandle(IntPtr hSCObject);
+
+        /// <summary>
         /// The service is stopped before the change and started after it, so it next runs with the
         /// new password. Stop swallows its own errors, so the change goes ahead even if the service
         /// could not be stopped.
@@ -77,6 +83,7 @@ namespace DomainService
 
             if (svc_handle == IntPtr.Zero)
             {
+                CloseServiceHandle(sc_handle);
                 throw new ExternalException("Open Service Error");
             }
 
@@ -93,6 +100,8 @@ namespace DomainService
                                                     NewPassword,       // password: change
                                                     null               // display name: no change
                                                     );
+            CloseServiceHandle(svc_handle);
+            CloseServiceHandle(sc_handle);
 
             // The last Win32 error is turned into its system message; throwing here skips Start,
             // so the service stays stopped.
@@ -109,8 +118,8 @@ namespace DomainService
 
         /// <summary>
         /// Leaves a running service alone. Every exception from the status check, the start and the
-        /// wait, including the timeout WaitForStatus throws after ten seconds, is caught and only
-        /// written to the console.
+        /// wait, including the timeout WaitForStatus throws after ten seconds, is written to the
+        /// console and thrown again, so a password change that leaves the service stopped fails.
         /// </summary>
         public void Start(string ServiceName)
         {
@@ -129,6 +138,11 @@ namespace DomainService
             catch
             {
                 Console.WriteLine("Unable to start service, probably because it is not installed.");
+                throw;
+            }
+            finally
+            {
+                service.Dispose();
             }
         }
 
@@ -153,6 +167,10 @@ namespace DomainService
             catch
             {
                 Console.WriteLine("Unable to stop service, probably because it is not installed.");
+            }
+            finally
+            {
+                service.Dispose();
             }
         }
     }

@@ -201,7 +201,7 @@ void *OpenSCManagerW(const wchar16 *machine, const wchar16 *database, uint32_t a
     return &scm_token;
 }
 
-/* The handle is the path of the service's file; nothing calls CloseServiceHandle. */
+/* The handle is the path of the service's file; CloseServiceHandle frees it. */
 void *OpenService(void *scm, const char *name, uint32_t access)
 {
     (void)access;
@@ -216,6 +216,13 @@ void *OpenService(void *scm, const char *name, uint32_t access)
     if (!p) { errno = ERROR_NOT_ENOUGH_MEMORY; return NULL; }
     if (stat(p, &st) || !S_ISREG(st.st_mode)) { free(p); errno = ERROR_SERVICE_DOES_NOT_EXIST; return NULL; }
     return p;
+}
+
+/* Frees a service handle; the manager's handle needs nothing. Returns nonzero on success. */
+int32_t CloseServiceHandle(void *handle)
+{
+    if (handle != &scm_token) free(handle);
+    return 1;
 }
 
 /* Only the password is kept; NULL leaves it as it is. Returns nonzero on success. */

@@ -23,7 +23,8 @@ namespace DomainService.Tests
         {
             using (var program = new ProgramRunner())
             {
-                program.Run("setdomainprivatekey", "K1");
+                // the key stays out of the logged command line whatever the option's letter case
+                Assert.DoesNotContain("K1", program.Run("SetDomainPrivateKey", "K1"));
                 program.Run("instance", "X", "domainguid", Guid2, "setdomainprivatekey", "K2");
 
                 Assert.Equal("K1", PrivateKey(program));

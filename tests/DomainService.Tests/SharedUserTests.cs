@@ -49,7 +49,7 @@ namespace DomainService.Tests
             Directory.CreateDirectory(Path.Combine(program.Folder, "winapi", "services"));
             File.WriteAllText(Path.Combine(program.Folder, "winapi", "services", "SVC"), "");
 
-            Scan("autologon", "servicename", "SVC", "hideonloginscreen");
+            string scan = Scan("autologon", "servicename", "SVC", "hideonloginscreen");
             string password = PasswordAtHost(1);
 
             Assert.Equal(WordList.Hash(password), PasswordHash());
@@ -57,6 +57,8 @@ namespace DomainService.Tests
             Assert.Null(AccountInfo(3));
             Assert.Equal(password, WinApiState("lsa/defaultpassword"));
             Assert.Contains("password=" + password, WinApiState("services/SVC"));
+            // Mono cannot start a service, and the password change says so
+            Assert.Contains("Error setting service password for (SVC)", scan);
             Assert.Contains(Environment.MachineName + "\\shared", File.ReadAllText(RegistryKey("specialaccounts/userlist")));
 
             Scan();
