@@ -27,7 +27,7 @@ namespace DomainService
         public static List<string> GetStringValueNames(string category)
         {
             List<string> returnlist = new List<string>();
-            var localKey = Registry.LocalMachine.OpenSubKey(LocalDataStore_OLD.RegistryLocation.Replace("HKEY_LOCAL_MACHINE\\", "") + "\\" + category);
+            using var localKey = Registry.LocalMachine.OpenSubKey(LocalDataStore_OLD.RegistryLocation.Replace("HKEY_LOCAL_MACHINE\\", "") + "\\" + category);
             if (localKey != null)
             {
                 returnlist.AddRange(localKey.GetValueNames());
@@ -38,7 +38,7 @@ namespace DomainService
         public static List<Tuple<String,String>> GetStringNamesAndValues(string category)
         {
             List<Tuple<string, string>> returnlist = new List<Tuple<string, string>>();
-            var localKey = Registry.LocalMachine.OpenSubKey(LocalDataStore_OLD.RegistryLocation.Replace("HKEY_LOCAL_MACHINE\\", "") + (category != "" ? "\\" +category : ""));
+            using var localKey = Registry.LocalMachine.OpenSubKey(LocalDataStore_OLD.RegistryLocation.Replace("HKEY_LOCAL_MACHINE\\", "") + (category != "" ? "\\" +category : ""));
             if (localKey != null)
             {
                 List<string> names = new List<string>();
@@ -71,7 +71,7 @@ namespace DomainService
         {
             try
             {
-                var localKey = Registry.LocalMachine.OpenSubKey(LocalDataStore_OLD.RegistryLocation.Replace("HKEY_LOCAL_MACHINE\\","") + "\\" + category, true);
+                using var localKey = Registry.LocalMachine.OpenSubKey(LocalDataStore_OLD.RegistryLocation.Replace("HKEY_LOCAL_MACHINE\\","") + "\\" + category, true);
                 localKey.DeleteValue(name);
 
             }
@@ -85,7 +85,7 @@ namespace DomainService
         {
             try
             {
-                var localKey = Registry.LocalMachine.OpenSubKey(LocalDataStore_OLD.RegistryLocation.Replace("HKEY_LOCAL_MACHINE\\", ""), true);
+                using var localKey = Registry.LocalMachine.OpenSubKey(LocalDataStore_OLD.RegistryLocation.Replace("HKEY_LOCAL_MACHINE\\", ""), true);
                 localKey.DeleteValue(name);
 
             }

@@ -170,9 +170,11 @@ namespace DomainService
             using (var pc = new PrincipalContext(AD_MachineAccount ? ContextType.Machine : ContextType.Domain))
             {
                 Log("Looking for shared user " + user_name, BasicLogger.LogLevels.Trace);
-                if (FindUserPrincipal(pc) != null)
+                var user = FindUserPrincipal(pc);
+                if (user != null)
                 {
                     // already have an account, have to do nothing
+                    user.Dispose();
                     return true;
                 }
             }
@@ -449,23 +451,27 @@ namespace DomainService
 
                             // Matched names are removed from cachedtechs and new ones are written,
                             // so whatever remains is obsolete. Example: cached amy, bob against
-                            // techs amy, cat writes cat and then deletes bob.
-                            foreach (var t in Techs)
+                            // techs amy, cat writes cat and then deletes bob. Without a saved
+                            // password the cache stays as it was, so the next run tries again.
+                            if (CreatedUser)
                             {
-                                if (cachedtechs.Contains(t.Name))
+                                foreach (var t in Techs)
                                 {
-                                    // already had this tech
-                                    cachedtechs.Remove(t.Name);
+                                    if (cachedtechs.Contains(t.Name))
+                                    {
+                                        // already had this tech
+                                        cachedtechs.Remove(t.Name);
+                                    }
+                                    else
+                                    {
+                                        LocalDataStore.SetStringValue("techs", t.Name, t.Name);
+                                    }
                                 }
-                                else
+
+                                foreach(var obsoleteName in cachedtechs)
                                 {
-                                    LocalDataStore.SetStringValue("techs", t.Name, t.Name);
+                                    LocalDataStore.RemoveStringValue(category:"techs", obsoleteName);
                                 }
-                            }
-                            
-                            foreach(var obsoleteName in cachedtechs)
-                            {
-                                LocalDataStore.RemoveStringValue(category:"techs", obsoleteName);
                             }
 
                             // The result is fixed here; the flag and unlock steps that follow
@@ -531,9 +537,9 @@ namespace DomainService
                                 // Hide logins on the sign in screen
                                 if (setting == "1")
                                 {
-                                    // Setting 1 writes a DWORD 0 named after AD_UserName under
-                                    // UserList; any other value removes that entry.
-                                    Registry.SetValue(registrypath, AD_UserName, 0, RegistryValueKind.DWord);
+                                    // Setting 1 writes a DWORD 0 named after the account's SAM
+                                    // name under UserList; any other value removes that entry.
+                                    Registry.SetValue(registrypath, AD_ShortUserName, 0, RegistryValueKind.DWord);
                                 }
                                 else
                                 {
@@ -544,7 +550,7 @@ namespace DomainService
                                     // takes a path relative to Registry.LocalMachine. A missing
                                     // key yields null and is skipped, and a missing value is
                                     // ignored because DeleteValue is told not to throw.
-                                    Registry.LocalMachine.OpenSubKey(subkeypath, true)?.DeleteValue(AD_UserName, false);
+                                    Registry.LocalMachine.OpenSubKey(subkeypath, true)?.DeleteValue(AD_ShortUserName, false);
                                 }
                             }
                             catch (Exception e)

@@ -82,7 +82,7 @@ namespace DomainService
                 Log(System.String.Format("Cannot check for DomainController status {0}", err), BasicLogger.LogLevels.Error);
                 //  Assume it is not a DC and keep going
             }
-            if(is_dc && AD_MachineAccount)
+            if(is_dc && (AD_RealDomain == null || AD_RealDomain == ""))
             { 
                 Log($"FATAL: this appears to be a domain controller and we can't get the domain name", BasicLogger.LogLevels.Fatal);
                 Environment.Exit(-1);
@@ -446,6 +446,7 @@ namespace DomainService
                         update = true;
                     }
                 }
+                userPrincipal?.Dispose();
                 if (update)
                 {
                     Log("Working on deactivate JIT user " + user_name + " " + (AD_PreviousUserName != "" ? ("who was " + AD_PreviousUserName) : ""), BasicLogger.LogLevels.Trace);
@@ -492,6 +493,7 @@ namespace DomainService
                         update = true;
                     }
                 }
+                userPrincipal?.Dispose();
                 if (update)
                 {
                     Log("Working on deactivate user " + user_name + " " + (AD_PreviousUserName != "" ? ("who was " + AD_PreviousUserName) : ""), BasicLogger.LogLevels.Trace);
@@ -529,8 +531,8 @@ namespace DomainService
                             Log(String.Format("Updating account because of enable/active mismatch (after update): {0} / {1} ", up_User.Enabled, active), BasicLogger.LogLevels.Trace);
                             up_User.Enabled = active;
                             up_User.Save();
-                            up_User.Dispose();
                         }
+                        up_User.Dispose();
                     }
                 }
             }
@@ -914,6 +916,8 @@ namespace DomainService
                                         var dEntry = parent.Children.Add("OU=" + part, "OrganizationalUnit");
                                         dEntry.CommitChanges();
                                         Log($"OU Created {path_loop},{ldap_dc}", BasicLogger.LogLevels.Trace);
+                                        dEntry.Dispose();
+                                        parent.Dispose();
                                     }
                                     prev_path = path_loop;
                                 }
@@ -960,13 +964,13 @@ namespace DomainService
                                 var key = @"HKEY_LOCAL_MACHINE\" + subkey;
                                 if (hidelogin == "1")
                                 {
-                                    Registry.SetValue(key, AD_UserName, 0, RegistryValueKind.DWord);
+                                    Registry.SetValue(key, AD_ShortUserName, 0, RegistryValueKind.DWord);
                                 }
                                 else
                                 {
                                     using (var userList = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(subkey, true))
                                     {
-                                        userList?.DeleteValue(AD_UserName, false);
+                                        userList?.DeleteValue(AD_ShortUserName, false);
                                     }
                                 }
                             }

@@ -59,7 +59,7 @@ namespace DomainService.Tests
             Assert.Contains("password=" + password, WinApiState("services/SVC"));
             // Mono cannot start a service, and the password change says so
             Assert.Contains("Error setting service password for (SVC)", scan);
-            Assert.Contains(Environment.MachineName + "\\shared", File.ReadAllText(RegistryKey("specialaccounts/userlist")));
+            Assert.Contains("name=\"shared\"", File.ReadAllText(RegistryKey("specialaccounts/userlist")));
 
             Scan();
             Assert.Equal(WordList.Hash(password), PasswordHash());
@@ -70,6 +70,19 @@ namespace DomainService.Tests
             Assert.Equal(WordList.Hash(PasswordAtHost(1)), PasswordHash());
             Assert.Null(AccountInfo(2));
             Assert.DoesNotContain("shared", File.ReadAllText(RegistryKey("specialaccounts/userlist")));
+        }
+
+        [Fact]
+        public void PasswordThatCouldNotBeSavedIsSetOnTheNextScan()
+        {
+            File.AppendAllText(program.AccountStore, "policy\tminPasswordLength=20\n");
+            Scan();
+            Assert.Null(AccountInfo(1));
+
+            File.WriteAllText(program.AccountStore, File.ReadAllText(program.AccountStore).Replace("policy\tminPasswordLength=20\n", ""));
+            Scan();
+
+            Assert.Equal(WordList.Hash(PasswordAtHost(1)), PasswordHash());
         }
 
         [Fact]
