@@ -75,9 +75,9 @@ namespace Telreria
         {
 			if (string.IsNullOrWhiteSpace(newPath))
 				newPath = path;
-			FileStream sourceFile = File.OpenRead(path);
-			FileStream destinationFile = File.OpenWrite(newPath + ".gz");
-			GZipStream output = new GZipStream(destinationFile, CompressionMode.Compress);
+			using FileStream sourceFile = File.OpenRead(path);
+			using FileStream destinationFile = File.OpenWrite(newPath + ".gz");
+			using GZipStream output = new GZipStream(destinationFile, CompressionMode.Compress);
 
 			sourceFile.CopyTo(output);
 			output.Close();

@@ -55,7 +55,7 @@ namespace Telreria
         public static List<string> GetStringValueNames(string category)
         {
             List<string> result = new List<string>();
-            var registry = Registry.LocalMachine.OpenSubKey(RegistryLocation.Replace("HKEY_LOCAL_MACHINE\\", "") + (category != "" ? "\\" + category : ""));
+            using var registry = Registry.LocalMachine.OpenSubKey(RegistryLocation.Replace("HKEY_LOCAL_MACHINE\\", "") + (category != "" ? "\\" + category : ""));
             if (registry != null)
                 result.AddRange(registry.GetValueNames());
             return result;
@@ -63,7 +63,7 @@ namespace Telreria
         public static List<Tuple<string,string>> GetStringNamesAndValues(string category)
         {
             List<Tuple<string, string>> result = new List<Tuple<string, string>>();
-            var registry = Registry.LocalMachine.OpenSubKey(RegistryLocation.Replace("HKEY_LOCAL_MACHINE\\", "") + (category != ""?"\\" + category:"") );
+            using var registry = Registry.LocalMachine.OpenSubKey(RegistryLocation.Replace("HKEY_LOCAL_MACHINE\\", "") + (category != ""?"\\" + category:"") );
             if (registry != null)
             {
                 List<string> keys = new List<string>();
@@ -79,7 +79,7 @@ namespace Telreria
         public static List<string> GetCategories(string category = "")
         {
             List<string> result = new List<string>();
-            var registry = Registry.LocalMachine.OpenSubKey(RegistryLocation.Replace("HKEY_LOCAL_MACHINE\\", "") +  (category != "" ? "\\" + category : ""));
+            using var registry = Registry.LocalMachine.OpenSubKey(RegistryLocation.Replace("HKEY_LOCAL_MACHINE\\", "") +  (category != "" ? "\\" + category : ""));
             if (registry != null)
                 result.AddRange(registry.GetSubKeyNames());
             return result;
@@ -117,7 +117,7 @@ namespace Telreria
         {
             try
             {
-                Microsoft.Win32.RegistryKey parent = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(RegistryLocation.Replace("HKEY_LOCAL_MACHINE\\", "") + (category != "" ? "\\" + category : ""), true);
+                using Microsoft.Win32.RegistryKey parent = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(RegistryLocation.Replace("HKEY_LOCAL_MACHINE\\", "") + (category != "" ? "\\" + category : ""), true);
                 parent.DeleteValue(name);
             }
             catch(Exception)
@@ -129,7 +129,7 @@ namespace Telreria
         {
             try
             {
-                Microsoft.Win32.RegistryKey parent = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(RegistryLocation.Replace("HKEY_LOCAL_MACHINE\\", ""), true);
+                using Microsoft.Win32.RegistryKey parent = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(RegistryLocation.Replace("HKEY_LOCAL_MACHINE\\", ""), true);
                 parent.DeleteValue(name);
             }
             catch (Exception)
@@ -140,7 +140,7 @@ namespace Telreria
         {
             try
             {
-                Microsoft.Win32.RegistryKey parent = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(RegistryLocation.Replace("HKEY_LOCAL_MACHINE\\", ""), true);
+                using Microsoft.Win32.RegistryKey parent = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(RegistryLocation.Replace("HKEY_LOCAL_MACHINE\\", ""), true);
                 parent.DeleteSubKeyTree(name);
             }
             catch (Exception)

@@ -136,7 +136,7 @@ namespace Telreria
             {
                 if (count++ > 1000) throw new Exception("Error in password generation");
                 char c = valid[rand.Next(valid.Length)];
-                if (requested_length != length || !Symbols.Contains(c))
+                if (res.Length != 0 || !Symbols.Contains(c))
                     if (last != c)
                     {
                         res.Append(c);

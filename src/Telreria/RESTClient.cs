@@ -227,7 +227,7 @@ namespace Telreria
                 this.connection_skip_count++;
                 if (this.connection_skip_count > 200)
                 {
-                    this.CheckConnection();
+                    this.CheckConnection(false);
                 }
             }
             if (this.connected)
@@ -287,7 +287,7 @@ namespace Telreria
                 this.connection_skip_count++;
                 if (this.connection_skip_count > 200)
                 {
-                    this.CheckConnection();
+                    this.CheckConnection(false);
                 }
             }
             if (this.connected)
@@ -338,7 +338,7 @@ namespace Telreria
                 this.connection_skip_count++;
                 if (this.connection_skip_count > 200)
                 {
-                    this.CheckConnection();
+                    this.CheckConnection(false);
                 }
             }
             if (this.connected)
@@ -394,7 +394,7 @@ namespace Telreria
                 this.connection_skip_count++;
                 if (this.connection_skip_count > 200)
                 {
-                    this.CheckConnection();
+                    this.CheckConnection(false);
                 }
             }
             if (this.connected)
@@ -445,7 +445,7 @@ namespace Telreria
                 this.connection_skip_count++;
                 if (this.connection_skip_count > 200)
                 {
-                    this.CheckConnection();
+                    this.CheckConnection(false);
                 }
             }
             if (this.connected)
@@ -501,7 +501,7 @@ namespace Telreria
                 this.connection_skip_count++;
                 if (this.connection_skip_count > 200)
                 {
-                    this.CheckConnection();
+                    this.CheckConnection(false);
                 }
             }
             if (this.connected)
@@ -552,7 +552,7 @@ namespace Telreria
                 this.connection_skip_count++;
                 if (this.connection_skip_count > 200)
                 {
-                    this.CheckConnection();
+                    this.CheckConnection(false);
                 }
             }
             if (this.connected)
@@ -608,7 +608,7 @@ namespace Telreria
                 this.connection_skip_count++;
                 if (this.connection_skip_count > 200)
                 {
-                    this.CheckConnection();
+                    this.CheckConnection(false);
                 }
             }
             if (this.connected)

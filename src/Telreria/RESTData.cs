@@ -33,6 +33,7 @@ namespace Telreria
 			public SimpleSuccess(string message = "Success", string data = "")
 			{
 				Success = true;
+				Status = "Success";
 				Message = message;
 				Data = data;
 			}

@@ -13,7 +13,7 @@ namespace Telreria
 		public static string BaseVersionString => BaseMajorVersion.ToString() + "." + BaseMinorVersion.ToString("000");
 
 		public static string SelfHostedName = "Production";
-		public static Guid SelfHostGuid => Guid.NewGuid();
+		public static Guid SelfHostGuid { get; } = Guid.NewGuid();
 		public static string CentralHostAddress = "https://ch001.vendor.example/";
 		public static string ManagementConsoleAddress = "https://mc002.vendor.example/";
 		public static DateTime SelfHostExpire = DateTime.MaxValue;
@@ -139,7 +139,7 @@ namespace Telreria
 				return (size / 1048576d).ToString("0.0") + " Mb";
 			if (size > 1024d)
 				return (size / 1024d).ToString("0.0") + " Kb";
-			return ((int)size).ToString() + "b";
+			return ((int)size).ToString() + " b";
 		}
 		public static double GetDriveSizeTGMKByte(string size_str)
 		{

@@ -100,6 +100,15 @@ namespace DomainService.Tests
         }
 
         [Fact]
+        public void UnreachableHostGivesEmptyAnswersAfterTheSkippedCalls()
+        {
+            var client = new RESTClient("http://127.0.0.1:1/", 2, true) { connected = false, connection_skip_count = 200 };
+
+            Assert.Equal("", client.Get("/management/time"));
+            Assert.False(client.connected);
+        }
+
+        [Fact]
         public void InstanceScanRegistersItsOwnDomainWithInstanceUserNames()
         {
             Where = new[] { "instance", "X" };
