@@ -51,7 +51,7 @@ namespace DomainService
                 bool do_stop = false;
                 bool run_cmdline = false;
                 bool has_param_been_processed = false;
-                bool testing = false;
+                bool run_gui = false;
                 bool clear_the_lastvalues = false;
                 bool do_clear_all = false;
 
@@ -227,7 +227,7 @@ namespace DomainService
                             {
                                 guid = guid.Substring(0, guid.Length - 1);
                             }
-                            if (!Guid.TryParse(guid, out var temp))
+                            if (!Guid.TryParse(guid, out _))
                             {
                                 throw new System.Exception("Bad {ClientGuid} after " + args[i - 1] + " on commandline");
                             }
@@ -256,7 +256,7 @@ namespace DomainService
                                 LocalDataStore.RemoveStringValue("DomainGuid");
                                 do_stop = true;
                             }
-                            else if (!Guid.TryParse(guid, out var temp))
+                            else if (!Guid.TryParse(guid, out _))
                             {
                                 throw new System.Exception("Bad {DomainGuid} after " + args[i - 1] + " on commandline");
                             }
@@ -272,8 +272,8 @@ namespace DomainService
                             {
                                 throw new System.Exception("Missing {FriendlyName} after " + args[i] + " on commandline");
                             }
-                            string fn = args[++i];
-                            LocalDataStore.SetStringValue("FriendlyName", fn.Trim());
+                            string name = args[++i];
+                            LocalDataStore.SetStringValue("FriendlyName", name.Trim());
                             has_param_been_processed = true;
                         }
                         else if (args[i].ToLower().Trim() == "rmmname")
@@ -282,8 +282,8 @@ namespace DomainService
                             {
                                 throw new System.Exception("Missing {RmmName} after " + args[i] + " on commandline");
                             }
-                            string fn = args[++i];
-                            LocalDataStore.SetStringValue("RmmName", fn.Trim());
+                            string name = args[++i];
+                            LocalDataStore.SetStringValue("RmmName", name.Trim());
                             has_param_been_processed = true;
                         }
                         else if (args[i].ToLower().Trim() == "phone")
@@ -413,8 +413,8 @@ namespace DomainService
                                 throw new System.Exception("Missing {OU} after " + args[i] + " on commandline");
                             }
                             string ou = args[++i];
-                            string sfou = ou.Replace(" ", "").ToLower();
-                            if (sfou.Contains("=") || sfou.Contains(",") || sfou.Contains("dc="))
+                            string compact_ou = ou.Replace(" ", "").ToLower();
+                            if (compact_ou.Contains("=") || compact_ou.Contains(",") || compact_ou.Contains("dc="))
                             {
                                 throw new System.Exception("OU appears to be of the wrong format (" + ou + "). It should be the name of the OU to create or use. Please see the documentation for an example.");
                             }
@@ -653,19 +653,19 @@ namespace DomainService
                             {
                                 throw new System.Exception("Missing {wordcount} after " + args[i] + " on commandline");
                             }
-                            string length = args[++i];
-                            if (length == "reset")
+                            string count = args[++i];
+                            if (count == "reset")
                             {
                                 LocalDataStore.SetStringValue("PasswordWordCount", "");
                             }
                             else
                             {
-                                int ilength = 0;
-                                if ((int.TryParse(length, out ilength)))
+                                int icount = 0;
+                                if ((int.TryParse(count, out icount)))
                                 {
-                                    if ((ilength >= 2) && (ilength <= 20))
+                                    if ((icount >= 2) && (icount <= 20))
                                     {
-                                        LocalDataStore.SetStringValue("PasswordWordCount", length);
+                                        LocalDataStore.SetStringValue("PasswordWordCount", count);
                                         LocalDataStore.SetStringValue("PasswordStyle", "word");
                                     }
                                     else
@@ -731,7 +731,7 @@ namespace DomainService
                         }
                         else if (args[i].ToLower().Trim() == "gui")
                         {
-                            testing = true;
+                            run_gui = true;
                             has_param_been_processed = true;
                         }
                         else if (args[i].ToLower().Trim() == "hideonloginscreen")
@@ -799,13 +799,13 @@ namespace DomainService
 
                         else if (args[i].ToLower().Trim() == "lamsonly")
                         {
-                            string temp = LocalDataStore.GetBaseCategory();
+                            string category = LocalDataStore.GetBaseCategory();
 
                             LocalDataStore.ResetBaseCategory();
                             LocalDataStore.SetStringValue("DoNotRun", "1");
                             Log("Instance (Default Unique User) set to NOT run, other instances will still run", BasicLogger.LogLevels.Trace);
 
-                            LocalDataStore.SetBaseCategory(temp);
+                            LocalDataStore.SetBaseCategory(category);
                         }
                         else if (args[i].ToLower().Trim() == "noargisservice")
                         {
@@ -916,14 +916,14 @@ namespace DomainService
                             {
                                 throw new System.Exception("Missing {key} after " + args[i] + " on commandline");
                             }
-                            string path = args[++i];
-                            if (path == "reset")
+                            string groups = args[++i];
+                            if (groups == "reset")
                             {
                                 LocalDataStore.SetStringValue("GuaranteedRight", "");
                             }
                             else
                             {
-                                LocalDataStore.SetStringValue("GuaranteedRight", path.Trim());
+                                LocalDataStore.SetStringValue("GuaranteedRight", groups.Trim());
                             }
                             has_param_been_processed = true;
                         }
@@ -1018,7 +1018,7 @@ namespace DomainService
                     {
                         CmdLineMain(force_update_and_exit, run_one_scan_and_exit);
                     }
-                    if (testing)
+                    if (run_gui)
                     {
                         CallGUI();
                     }
@@ -1040,9 +1040,6 @@ namespace DomainService
             }
             else
             {
-                Process p = Process.GetCurrentProcess();
-                int session_id = p.SessionId;
-
                 bool is_user_interactive = Environment.UserInteractive;
                 bool is_no_arg_service = (LocalDataStore.GetStringValue("NoArgIsService") == "1");
 
