@@ -99,7 +99,7 @@ namespace DomainService
         private bool RunAndWaitForExit(string args)
         {
             Process proc = null;
-            bool process_times_out = false;
+            bool process_exited = false;
             try
             {
                 string process_path = System.Reflection.Assembly.GetExecutingAssembly().Location;
@@ -109,8 +109,8 @@ namespace DomainService
                 psi.UseShellExecute = false;
                 psi.CreateNoWindow = true;
                 proc = Process.Start(psi);
-                process_times_out = proc.WaitForExit(10 * 60 * 1000);
-                if (!process_times_out)
+                process_exited = proc.WaitForExit(10 * 60 * 1000);
+                if (!process_exited)
                 {
                     Log("Killing scan because of timeout", BasicLogger.LogLevels.Fatal);
                     proc.Kill();
@@ -120,7 +120,7 @@ namespace DomainService
             {
                 if (run)
                 {
-                    process_times_out = false;
+                    process_exited = false;
                     Log("Error in RunnerThread: " + ex.ToString(), BasicLogger.LogLevels.Fatal);
                 }
                 // also when the service stops while it waits, so no scan outlives it
@@ -137,14 +137,13 @@ namespace DomainService
                     proc.Dispose();
                 }
             }
-            return process_times_out;
+            return process_exited;
         }
 
         private void RunnerThread()
         {
             while (run)
             {
-                Process proc = null;
                 bool process_failed = false;
                 try
                 {
@@ -179,11 +178,6 @@ namespace DomainService
                     {
                         process_failed = true;
                         Log("Error in RunnerThread: " + ex.ToString(), BasicLogger.LogLevels.Fatal);
-                        if (proc != null)
-                        {
-                            Log("Killing scan", BasicLogger.LogLevels.Fatal);
-                            proc.Kill();
-                        }
                     }
                 }
                 if (run && process_failed)
@@ -229,7 +223,7 @@ namespace DomainService
                     work_to_do = true;
                 }
 
-                bool IsSharedUser = (LocalDataStore.GetBaseCategory()).StartsWith(@"SharedUser\");
+                bool IsSharedUser = LocalDataStore.GetBaseCategory().StartsWith(@"SharedUser\");
                 bool UniqueUser = !IsSharedUser;
                 Log("Running " + (IsSharedUser ? "RunSharedUser" : "RunUniqueUser") + " version " + Consts.Version + " on " + (Environment.Is64BitOperatingSystem?"x64":"x86"), BasicLogger.LogLevels.Trace);
                 CentralHost centralHost = null;
@@ -252,14 +246,14 @@ namespace DomainService
 
                     if(centralHost.HasLastException())
                     {
-                        centralHost.GetLastException(out System.Exception e, out DateTime t, out string _);
+                        centralHost.GetLastException(out System.Exception e, out DateTime _, out string _);
                         Log("Error in contacting " + centralHost.BaseAddress.ToString() + " " + e.ToString(), BasicLogger.LogLevels.Fatal);
                     }
 
                     //get domain guid
                     domainGuid = LocalDataStore.GetStringValue("DomainGuid");
-                    var dmh = new DomainKeyHelper();
-                    domainPrivateKey = dmh.DomainPrivateKey;
+                    var kh = new DomainKeyHelper();
+                    domainPrivateKey = kh.DomainPrivateKey;
                     RSA rsa = new RSA();
                     if (domainGuid == "" || domainGuid == null)
                     {
@@ -278,13 +272,13 @@ namespace DomainService
                         }
 
                         //prepare for a new register if we get an exception after this
-                        LocalDataStore.SetStringValue("DomainGuid", domainGuid.ToString());
-                        dmh.DomainPrivateKey = domainPrivateKey = rsa.PrivateKey.ToString();
+                        LocalDataStore.SetStringValue("DomainGuid", domainGuid);
+                        kh.DomainPrivateKey = domainPrivateKey = rsa.PrivateKey;
                     }
                     if(string.IsNullOrEmpty(domainPrivateKey))
                     {
                         rsa.CreateKey(2048);
-                        dmh.DomainPrivateKey = domainPrivateKey = rsa.PrivateKey.ToString();
+                        kh.DomainPrivateKey = domainPrivateKey = rsa.PrivateKey;
                     }
                     rsa.PrivateKey = domainPrivateKey;
                     var domain_public_key = rsa.PublicKey;
@@ -297,7 +291,7 @@ namespace DomainService
                     int minutesSinceLastChange = centralHost.domain.GetMinutesSinceLastChange();
                     if (centralHost.HasLastException())
                     {
-                        centralHost.GetLastException(out System.Exception ex, out DateTime ex_time, out string _);
+                        centralHost.GetLastException(out System.Exception ex, out DateTime _, out string _);
                         Log("Error contacting CentralHost: " + ex.ToString(), BasicLogger.LogLevels.Fatal);
                         break; //exit the infinite while loop b/c of error.
                     }
@@ -339,28 +333,21 @@ namespace DomainService
                     User.SetupStaticValues();
                     SharedUser.SetupStaticValues();
 
-                    string FriendlyName = LocalDataStore.GetStringValue("FriendlyName");
-                    string RmmName = LocalDataStore.GetStringValue("RmmName");
-                    string OU = LocalDataStore.GetStringValue("OU");
                     string UserName = LocalDataStore.GetStringValue("UserName");
-                    string DisplayName = LocalDataStore.GetStringValue("DisplayName");
-                    string AccountDescription = LocalDataStore.GetStringValue("AccountDescription");
-                    string oldestAccountType = (IsSharedUser ? Consts.AccountType.Shared : "") + (User.AD_MachineAccount ? Consts.AccountType.LocalMachine : Consts.AccountType.Domain) ;
+                    string currentAccountType = (IsSharedUser ? Consts.AccountType.Shared : "") + (User.AD_MachineAccount ? Consts.AccountType.LocalMachine : Consts.AccountType.Domain) ;
                     string savedAccountType = LocalDataStore.GetStringValue("AccountType");
-                    if(oldestAccountType != savedAccountType)
+                    if(currentAccountType != savedAccountType)
                     {
                         if (string.IsNullOrEmpty(savedAccountType))
                         {
-                            Log("Saving AccountType as " + oldestAccountType, BasicLogger.LogLevels.Trace);
-                            LocalDataStore.SetStringValue("AccountType", oldestAccountType);
+                            Log("Saving AccountType as " + currentAccountType, BasicLogger.LogLevels.Trace);
+                            LocalDataStore.SetStringValue("AccountType", currentAccountType);
                         }
                         else
                         {
-                            throw new Exception("SavedAccountType (" + savedAccountType + ") does not match current AccountType (" + oldestAccountType + ").");
+                            throw new Exception("SavedAccountType (" + savedAccountType + ") does not match current AccountType (" + currentAccountType + ").");
                         }
                     }
-
-                    string AgentType = User.JustInTime ? Consts.AgentType.JIT : Consts.AgentType.Managed;
 
                     var domain = User.AD_Domain;
                     var category = LocalDataStore.GetBaseCategory();
@@ -802,7 +789,7 @@ namespace DomainService
         public static void RetrieveLogLevel()
         {
             var loglevel = LocalDataStore.GetStringValue("LogLevel");
-            if (loglevel != "" && !int.TryParse(loglevel, out int ll))
+            if (loglevel != "" && !int.TryParse(loglevel, out _))
             {
                 var log_levels = BasicLogger.LogLevelFromString(loglevel);
                 if (log_levels != BasicLogger.LogLevels.Verbose)
