@@ -56,12 +56,12 @@ namespace DomainService
             try
             {
                 var server = NetServerGetInfoPinvoke.NetServerGetInfo<NetServerGetInfoPinvoke.SERVER_INFO_101>();
-                if(((uint)(server.Type & NetServerGetInfoPinvoke.ServerType.SV_TYPE_DOMAIN_CTRL)) > 0)
+                if((server.Type & NetServerGetInfoPinvoke.ServerType.SV_TYPE_DOMAIN_CTRL) > 0)
                 {
                     Log("Running on Domain Controller.", BasicLogger.LogLevels.Trace);
                     AD_MachineAccount = false;
                     is_dc = true;
-                }else if(((uint)(server.Type & NetServerGetInfoPinvoke.ServerType.SV_TYPE_DOMAIN_BAKCTRL)) > 0)
+                }else if((server.Type & NetServerGetInfoPinvoke.ServerType.SV_TYPE_DOMAIN_BAKCTRL) > 0)
                 {
                     Log("Running on Backup Domain Controller.", BasicLogger.LogLevels.Trace);
                     AD_MachineAccount = false;
@@ -164,7 +164,7 @@ namespace DomainService
                 string prevOlderUsername = user_name + "." + company_name;
                 AD_PreviousUserName = LocalDataStore.GetStringValue("tech", prevOlderUsername, false);
                 
-                if (DateTime.TryParse(AD_PreviousUserName, out DateTime dt))
+                if (DateTime.TryParse(AD_PreviousUserName, out _))
                 {
                     OlderDSDataStoreFound = true;
                     AD_PreviousUserName = ActiveDirectoryUtility.MakeSAMAccountName (prevOlderUsername);
@@ -180,18 +180,18 @@ namespace DomainService
                 AD_PreviousUserName = ActiveDirectoryUtility.MakeSAMAccountName(AD_PreviousUserName);
             }
 
-            var check1 = AD_PreviousUserName;
-            var check2 = AD_UserName;
-            if (check1.Contains("@"))
+            var previousName = AD_PreviousUserName;
+            var currentName = AD_UserName;
+            if (previousName.Contains("@"))
             {
-                check1 = check1.Substring(0, check1.IndexOf("@"));
+                previousName = previousName.Substring(0, previousName.IndexOf("@"));
             }
-            if (check2.Contains("@"))
+            if (currentName.Contains("@"))
             {
-                check2 = check2.Substring(0, check2.IndexOf("@"));
+                currentName = currentName.Substring(0, currentName.IndexOf("@"));
             }
 
-            UsernameChange = UsernameChange || (ActiveDirectoryUtility.MakeSAMAccountName(check1) != ActiveDirectoryUtility.MakeSAMAccountName(check2));
+            UsernameChange = UsernameChange || (ActiveDirectoryUtility.MakeSAMAccountName(previousName) != ActiveDirectoryUtility.MakeSAMAccountName(currentName));
         }
 
 
@@ -338,13 +338,13 @@ namespace DomainService
                 {
                     try
                     {
-                        string tmpPath = AD_PreviousUserName;
-                        if (tmpPath.Contains("@"))
+                        string previousName = AD_PreviousUserName;
+                        if (previousName.Contains("@"))
                         {
-                            tmpPath = tmpPath.Substring(0, tmpPath.IndexOf("@"));
+                            previousName = previousName.Substring(0, previousName.IndexOf("@"));
                         }
-                        tmpPath = ActiveDirectoryUtility.SanitizeForActiveDirectoryName(tmpPath);
-                        var name = ActiveDirectoryUtility.MakeSAMAccountName(tmpPath);
+                        previousName = ActiveDirectoryUtility.SanitizeForActiveDirectoryName(previousName);
+                        var name = ActiveDirectoryUtility.MakeSAMAccountName(previousName);
                         Log("Looking for shortened previous name " + name, level);
                         up_User = UserPrincipal.FindByIdentity(pc, name);
                         if(up_User != null)
@@ -597,12 +597,12 @@ namespace DomainService
                                 {
                                     try
                                     {
-                                        var tmpPath = (AD_MachineAccount ? "" : "cn=") + AD_ShortUserName;
-                                        Log("Renaming DirectoryEntry: " + up_User.Name + " -> " + tmpPath, BasicLogger.LogLevels.Trace);
+                                        var newName = (AD_MachineAccount ? "" : "cn=") + AD_ShortUserName;
+                                        Log("Renaming DirectoryEntry: " + up_User.Name + " -> " + newName, BasicLogger.LogLevels.Trace);
 
-                                        var dx = ((DirectoryEntry)up_User.GetUnderlyingObject());
-                                        dx.Rename(tmpPath);
-                                        dx.CommitChanges();
+                                        var entry = (DirectoryEntry)up_User.GetUnderlyingObject();
+                                        entry.Rename(newName);
+                                        entry.CommitChanges();
                                     }
                                     catch (Exception err)
                                     {
@@ -930,17 +930,17 @@ namespace DomainService
                                 {
 
                                     var de = ((DirectoryEntry)up_User.GetUnderlyingObject());
-                                    string pth_rel = de.Path;
-                                    var split = pth_rel.Split(',').ToList();
+                                    string user_path = de.Path;
+                                    var split = user_path.Split(',').ToList();
                                     split.RemoveAll((x) => (!x.StartsWith("OU=") && !x.StartsWith("CN=Users")));
                                     var built_path = String.Join(",", split);
-                                    Log("up_User.Path : " + pth_rel + " --- LD_OU: " + current_path + " --- built_path: " + built_path + " --- ", BasicLogger.LogLevels.Trace);
+                                    Log("up_User.Path : " + user_path + " --- LD_OU: " + current_path + " --- built_path: " + built_path + " --- ", BasicLogger.LogLevels.Trace);
                                     if (current_path != built_path)
                                     {
                                         var parent = new DirectoryEntry(ou_dir_location);
-                                        Log("Moving (" + pth_rel + ") to (" + ou_dir_location + ")", BasicLogger.LogLevels.Trace);
+                                        Log("Moving (" + user_path + ") to (" + ou_dir_location + ")", BasicLogger.LogLevels.Trace);
                                         de.MoveTo(parent, de.Name);
-                                        Log("Moved (" + pth_rel + ") to (" + ou_dir_location + ")", BasicLogger.LogLevels.Trace);
+                                        Log("Moved (" + user_path + ") to (" + ou_dir_location + ")", BasicLogger.LogLevels.Trace);
                                         parent.Close();
                                     }
                                 }
