@@ -173,76 +173,72 @@ namespace DomainService
 			}
 		}
 
-		/// <summary>
-		/// The help handlers follow the grid rows, except that Button_Click_9 sits beside
-		/// PasswordLength in row 8 and Button_Click_11 beside ForceShortNames in row 9.
-		/// </summary>
-		private void Button_Click_1(object sender, System.Windows.RoutedEventArgs e)
+		private void ButtonHelpClientGuid_Click(object sender, System.Windows.RoutedEventArgs e)
 		{
 			System.Windows.MessageBox.Show("Specify the ClientGuid to use when accessing the Management Console. This is the same GUID in the settings tab of the TechClient.", "Help ClientGuid");
 		}
 
-		private void Button_Click_2(object sender, System.Windows.RoutedEventArgs e)
+		private void ButtonHelpOU_Click(object sender, System.Windows.RoutedEventArgs e)
 		{
 			System.Windows.MessageBox.Show("Specify the OU to create tech accounts in the form x.y.z… where x is the top level OU, and y is a child OU of X, and Z is a child OU of Y, etc… ", "Help OU");
 		}
 
-		private void Button_Click_3(object sender, System.Windows.RoutedEventArgs e)
+		private void ButtonHelpFriendlyName_Click(object sender, System.Windows.RoutedEventArgs e)
 		{
 			System.Windows.MessageBox.Show("Specify a searchable string for use in the TechClient that is specific to this domain or machine", "Help FriendlyName ");
 		}
 
-		private void Button_Click_4(object sender, System.Windows.RoutedEventArgs e)
+		private void ButtonHelpRMMName_Click(object sender, System.Windows.RoutedEventArgs e)
 		{
 			System.Windows.MessageBox.Show("Specify a searchable string for use in the TechClient that is specific to this domain or machine (This is NOT the name of the RMM used on this machine)", "Help RMMName ");
 		}
 
-		private void Button_Click_5(object sender, System.Windows.RoutedEventArgs e)
+		private void ButtonHelpUserName_Click(object sender, System.Windows.RoutedEventArgs e)
 		{
 			System.Windows.MessageBox.Show("Specify the format used to make the UserName for managed tech accounts https://vendor-docs.example/username-feature-in-domainservice-piece-of-techidmanger", "Help UserName");
 		}
 
-		private void Button_Click_6(object sender, System.Windows.RoutedEventArgs e)
+		private void ButtonHelpDisplayName_Click(object sender, System.Windows.RoutedEventArgs e)
 		{
 			System.Windows.MessageBox.Show("Specify the format used to set the Display Name in AD for managed tech accounts https://vendor-docs.example/username-feature-in-domainservice-piece-of-techidmanger", "Help DisplayName");
 		}
 
-		private void Button_Click_7(object sender, System.Windows.RoutedEventArgs e)
+		private void ButtonHelpAccountDescription_Click(object sender, System.Windows.RoutedEventArgs e)
 		{
 			System.Windows.MessageBox.Show("Specify the format used to set the Account Description in AD for managed tech accounts https://vendor-docs.example/username-feature-in-domainservice-piece-of-techidmanger", "Help Account Description");
 		}
 
-		private void Button_Click_8(object sender, System.Windows.RoutedEventArgs e)
+		private void ButtonHelpHourToRun_Click(object sender, System.Windows.RoutedEventArgs e)
 		{
 			System.Windows.MessageBox.Show("24 hour based hour in which runtime changes passwords (default is 0 which is midnight local time for the machine)", "Help HourToRun");
 		}
 
-		private void Button_Click_9(object sender, System.Windows.RoutedEventArgs e)
+		private void ButtonHelpPasswordLength_Click(object sender, System.Windows.RoutedEventArgs e)
 		{
 			System.Windows.MessageBox.Show("Override management console password length setting for just this domain (range is 8-128). This is usually only needed with SBS domains.", "Help PasswordLength");
 		}
 
-		private void Button_Click_10(object sender, System.Windows.RoutedEventArgs e)
+		private void ButtonHelpLocal_Click(object sender, System.Windows.RoutedEventArgs e)
 		{
 			System.Windows.MessageBox.Show("Force the making of local accounts on this machine.", "Help Local");
 		}
 
-		private void Button_Click_11(object sender, System.Windows.RoutedEventArgs e)
+		private void ButtonHelpForceShortNames_Click(object sender, System.Windows.RoutedEventArgs e)
 		{
 			System.Windows.MessageBox.Show("Force the use of user names with length no more than 20 character. This is usually only needed with SBS domains.", "Help ForceShortNames");
 		}
 
-		private void Button_Click_12(object sender, System.Windows.RoutedEventArgs e)
+		private void ButtonHelpDomainGuid_Click(object sender, System.Windows.RoutedEventArgs e)
 		{
 			System.Windows.MessageBox.Show("Specify the DomainGuid to use when accessing the Management Console (This is unique to each domain, normally this is setup automatically by the DomainService, only when migrating from one domain controller to a new domain controller will this need to be set)", "Help DomainGuid");
 		}
 
-		private void Button_Click_13(object sender, System.Windows.RoutedEventArgs e)
+		private void ButtonHelpCentralHost_Click(object sender, System.Windows.RoutedEventArgs e)
 		{
 			System.Windows.MessageBox.Show("Specificy the address of the CentralHost if using self-hosted TechIDManager (normally left blank).", "Help CentralHost");
 		}
 
-		private void Button_Click_14(object sender, System.Windows.RoutedEventArgs e)
+		private void ButtonHelpHideOnLoginScreen_Click(object sender, System.Windows.RoutedEventArgs e)
 		{
 			System.Windows.MessageBox.Show("hide all created tech logins on the login screen and switch user screen (only applicable with \"local\" account management)", "Help HideOnLoginScreen");
 		}
@@ -254,7 +250,7 @@ namespace DomainService
 				// The folder name carries the version constant, so each version gets its own
 				// folder. In a 32-bit process on 64-bit Windows, ProgramFiles resolves to the x86
 				// Program Files folder.
-				string destination = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFiles).ToString() + "\\Telreria Software\\DomainService_" + Telreria.Consts.Version;
+				string destination = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFiles) + "\\Telreria Software\\DomainService_" + Telreria.Consts.Version;
 				// Copying happens only when the folder is new. If it already exists, for example
 				// from an earlier or interrupted copy, nothing is copied and no message is shown.
 				if (Directory.Exists(destination) == false)
