@@ -240,19 +240,19 @@ namespace Telreria
                     buf.Append(word);
                     buf.Append("-");
                 }
-                var ss = RemoveSimilarCharacters(Symbols);
+                var symbols = RemoveSimilarCharacters(Symbols);
 
                 for (var n = 0; n < 2; n++)
                 {
-                    var index = rand.Next(0, ss.Length);
-                    buf.Append(ss[index]);
+                    var index = rand.Next(0, symbols.Length);
+                    buf.Append(symbols[index]);
                 }
 
-                var nn = RemoveSimilarCharacters(Numbers);
+                var numbers = RemoveSimilarCharacters(Numbers);
                 for (var n = 0; n < 2; n++)
                 {
-                    var index = rand.Next(0, nn.Length);
-                    buf.Append(nn[index]);
+                    var index = rand.Next(0, numbers.Length);
+                    buf.Append(numbers[index]);
                 }
 
 

@@ -85,19 +85,19 @@ namespace Telreria
             string ret = "";
             try
             {
-                LSA_UNICODE_STRING serverName = new LSA_UNICODE_STRING();
+                LSA_UNICODE_STRING key = new LSA_UNICODE_STRING();
 
-                serverName.Buffer = Marshal.StringToHGlobalUni(PrivateDataName);
-                serverName.Length = (ushort)(Marshal.SizeOf(typeof(char)) * PrivateDataName.Length * 2);
-                serverName.MaximumLength = (ushort)(Marshal.SizeOf(typeof(char)) * (PrivateDataName.Length + 1) * 2);
+                key.Buffer = Marshal.StringToHGlobalUni(PrivateDataName);
+                key.Length = (ushort)(Marshal.SizeOf(typeof(char)) * PrivateDataName.Length * 2);
+                key.MaximumLength = (ushort)(Marshal.SizeOf(typeof(char)) * (PrivateDataName.Length + 1) * 2);
 
                 var strPtr = IntPtr.Zero;
 
-                if (LsaRetrievePrivateData(policyHandle, ref serverName, out strPtr) != STATUS_SUCCESS)
+                if (LsaRetrievePrivateData(policyHandle, ref key, out strPtr) != STATUS_SUCCESS)
                     throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error());
-                var x = (LSA_UNICODE_STRING)Marshal.PtrToStructure(strPtr, typeof(LSA_UNICODE_STRING));
+                var privData = (LSA_UNICODE_STRING)Marshal.PtrToStructure(strPtr, typeof(LSA_UNICODE_STRING));
 
-                ret = Marshal.PtrToStringUni(x.Buffer, x.Length / 2);
+                ret = Marshal.PtrToStringUni(privData.Buffer, privData.Length / 2);
             }
             finally
             {
