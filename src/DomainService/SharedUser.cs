@@ -321,7 +321,7 @@ namespace DomainService
                             // step that checks CreatedUser is skipped.
                             for (int x = 0; x < 10 && !CreatedUser; x++)
                             {
-                                AD_Password = pg.CreatePassword(16);
+                                AD_Password = pg.CreatePassword(PasswordGenerator.DefaultLength);
                                 try
                                 {
                                     user.SetPassword(AD_Password);

@@ -21,7 +21,6 @@ public static class ActiveDirectoryUtility
 		sanitized = sanitized.Replace(";", "");
 		sanitized = sanitized.Replace("|", "");
 		sanitized = sanitized.Replace("=", "");
-		sanitized = sanitized.Replace("=", "");
 		sanitized = sanitized.Replace(",", "");
 		sanitized = sanitized.Replace("+", "");
 		sanitized = sanitized.Replace("*", "");

@@ -755,8 +755,7 @@ namespace Telreria
             {
                 if (s != null && s != "")
                 {
-                    T retval = JSON.Deserialize<T>(s);
-                    return retval;
+                    return JSON.Deserialize<T>(s);
                 }
             }
             catch (Exception e)

@@ -349,15 +349,11 @@ namespace Telreria.Shared.REST
 
             public string GetAzurePrimaryPublicKey()
             {
-                string Result = centralHost.Get("/domain/azureprimary/publickey");
-
-                return Result;
+                return centralHost.Get("/domain/azureprimary/publickey");
             }
             public string GetAzurePrimaryCallURL()
             {
-                string Result = centralHost.Get("/domain/azureprimary/callurl");
-
-                return Result;
+                return centralHost.Get("/domain/azureprimary/callurl");
             }
             public RESTData.SimpleReturn PostAzurePrimary(string BaseCallURL, string PrimaryPublicKey)
             {
